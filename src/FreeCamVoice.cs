@@ -65,7 +65,9 @@ internal static class FreeCamVoice
             if (on)
                 _remote[viewId] = ((Vector3)c[2], Time.unscaledTime);
             else
-                _remote.Remove(viewId);
+                // "Off" marks the entry expired, so the next Apply drops it and puts the voice back at
+                // the body.
+                _remote[viewId] = (Vector3.zero, float.NegativeInfinity);
         }
         catch
         {

@@ -539,29 +539,6 @@ namespace LorraRo
             _langText.text = YuLang.CurrentName;
             YuLang.Track(_langText, null);
 
-            _langPopup = YuUi.Box("Languages", header, new Color(0.08f, 0.08f, 0.1f, 0.97f)).rectTransform;
-            _langPopup.anchorMin = _langPopup.anchorMax = new Vector2(1f, 1f);
-            _langPopup.pivot = new Vector2(1f, 1f);
-            _langPopup.anchoredPosition = new Vector2(-46f, -42f);
-            // Height is 4 units of padding at top and bottom plus 34 per language. Three languages
-            // give 8 + 102 = 110.
-            _langPopup.sizeDelta = new Vector2(140f, 8 + 34 * YuLang.Codes.Length);
-            for (int i = 0; i < YuLang.Codes.Length; i++)
-            {
-                string code = YuLang.Codes[i];
-                Image option = YuUi.Button(_langPopup, YuLang.Names[i], 132f, 30f, () =>
-                {
-                    YuLang.Set(code);
-                    if (_langText != null) _langText.text = YuLang.CurrentName;
-                    _langPopup.gameObject.SetActive(false);
-                }, 17f);
-                option.rectTransform.anchorMin = option.rectTransform.anchorMax = new Vector2(0.5f, 1f);
-                option.rectTransform.pivot = new Vector2(0.5f, 1f);
-                option.rectTransform.anchoredPosition = new Vector2(0f, -4 - 34 * i);
-                YuLang.Track(option.GetComponentInChildren<TextMeshProUGUI>(), null);
-            }
-            _langPopup.gameObject.SetActive(false);
-
             _viewport = YuUi.Rect("Viewport", inner);
             // A top inset of 62 leaves the 58-unit header plus a 4-unit gap.
             YuUi.Stretch(_viewport, 8f, 8f, 62f, FooterH);
@@ -589,6 +566,36 @@ namespace LorraRo
             footer.rectTransform.pivot = new Vector2(0.5f, 0f);
             footer.rectTransform.sizeDelta = new Vector2(-24f, FooterH);
             footer.rectTransform.anchoredPosition = new Vector2(0f, 0f);
+
+            // The list drops down over the content, so it is built after the cards and the footer
+            // as the last child of Inner (whose top-right corner is the header's): it is drawn above
+            // them, and its options, registered later, take the click rather than a bar or card
+            // beneath.
+            _langPopup = YuUi.Box("Languages", inner, new Color(0.08f, 0.08f, 0.1f, 0.97f)).rectTransform;
+            _langPopup.anchorMin = _langPopup.anchorMax = new Vector2(1f, 1f);
+            _langPopup.pivot = new Vector2(1f, 1f);
+            _langPopup.anchoredPosition = new Vector2(-46f, -42f);
+            // Height is 4 units of padding at top and bottom plus 34 per language. Three languages
+            // give 8 + 102 = 110.
+            _langPopup.sizeDelta = new Vector2(140f, 8 + 34 * YuLang.Codes.Length);
+            for (int i = 0; i < YuLang.Codes.Length; i++)
+            {
+                string code = YuLang.Codes[i];
+                Image option = YuUi.Button(_langPopup, YuLang.Names[i], 132f, 30f, () =>
+                {
+                    YuLang.Set(code);
+                    if (_langText != null) _langText.text = YuLang.CurrentName;
+                    _langPopup.gameObject.SetActive(false);
+                }, 17f);
+                option.rectTransform.anchorMin = option.rectTransform.anchorMax = new Vector2(0.5f, 1f);
+                option.rectTransform.pivot = new Vector2(0.5f, 1f);
+                option.rectTransform.anchoredPosition = new Vector2(0f, -4 - 34 * i);
+                // The list has no layout group to read the button's LayoutElement, so it gets its
+                // size here, as X and OK do.
+                option.rectTransform.sizeDelta = new Vector2(132f, 30f);
+                YuLang.Track(option.GetComponentInChildren<TextMeshProUGUI>(), null);
+            }
+            _langPopup.gameObject.SetActive(false);
 
             Image resize = YuUi.Box("Resize", _panel, new Color(1f, 0.55f, 0.1f, 0.9f));
             resize.sprite = YuUi.Arrow;

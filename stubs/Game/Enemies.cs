@@ -142,10 +142,9 @@ public class EnemyNavMeshAgent : MonoBehaviour
     }
 }
 
-/// <summary>The Huntsman: its shot goes from the gun to a point.</summary>
+/// <summary>The Huntsman: it shoots at a point.</summary>
 public class EnemyHunter : MonoBehaviour
 {
-    public Transform gunAim;
     public int shotsFired;
     public Vector3 lastShotPosition;
 

@@ -64,7 +64,7 @@ public class LevelAmbience : ScriptableObject
 
 public class AudioManager : MonoBehaviour
 {
-    public enum AudioType { Default, Footstep, MaterialImpact, Attack, AmbienceBreaker, Cutscene, Global, Persistent, HighFalloff }
+    public enum AudioType { Default, Footstep, MaterialImpact, Attack, AmbienceBreaker, Cutscene, Global, Persistent }
     public static AudioManager instance;
     public List<LevelAmbience> levelAmbiences = new List<LevelAmbience>();
     private void Awake() { instance = this; }
@@ -79,7 +79,6 @@ public class Sound
     /// <summary>Stand-in only: the clip and point it last played.</summary>
     public AudioClip lastClip;
     public Vector3 lastPosition;
-    public int timesPlayed;
 
     public void Play(Vector3 position) => Play(position, 1f, 1f, 1f, 1f);
 
@@ -88,7 +87,6 @@ public class Sound
     {
         lastClip = Sounds.Length > 0 ? Sounds[Random.Range(0, Sounds.Length)] : null;
         lastPosition = position;
-        timesPlayed++;
     }
 }
 

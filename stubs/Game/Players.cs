@@ -67,7 +67,7 @@ public class PlayerController : MonoBehaviour
     public Rigidbody rb;
     public float MoveSpeed = 2f, SprintSpeed = 5f, CrouchSpeed = 1f, CustomGravity = 30f, JumpForce = 17f;
     public bool DebugNoTumble, DebugDisableOvercharge;
-    /// <summary>Stamina: sprinting drains it, rest brings it back.</summary>
+    /// <summary>Stamina: sprinting drains it.</summary>
     public float EnergyStart = 40f, EnergyCurrent = 40f, EnergySprintDrain = 5f;
     public bool sprinting;
     public int JumpExtra;
@@ -90,19 +90,22 @@ public class PlayerController : MonoBehaviour
         overrideSpeedTimer = time;
     }
 
-    /// <summary>The local player's speeds go back to their originals each step, slowed while an override runs.</summary>
+    /// <summary>The local player's step: while a speed override runs its speeds are the originals slowed down,
+    /// and when it runs out they go back to their originals; sprinting drains stamina.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FixedUpdate()
     {
         if (this != instance) return;
         float dt = Time.fixedDeltaTime;
-        float mult = 1f;
-        if (overrideSpeedTimer > 0f) { overrideSpeedTimer -= dt; mult = overrideSpeedMultiplier; }
         if (overrideTimeScaleTimer > 0f) overrideTimeScaleTimer -= dt;
-        MoveSpeed = playerOriginalMoveSpeed * mult;
-        SprintSpeed = playerOriginalSprintSpeed * mult;
-        CrouchSpeed = playerOriginalCrouchSpeed * mult;
-        CustomGravity = playerOriginalCustomGravity;
+        if (overrideSpeedTimer > 0f)
+        {
+            overrideSpeedTimer -= dt;
+            float mult = overrideSpeedTimer > 0f ? overrideSpeedMultiplier : 1f;
+            MoveSpeed = playerOriginalMoveSpeed * mult;
+            SprintSpeed = playerOriginalSprintSpeed * mult;
+            CrouchSpeed = playerOriginalCrouchSpeed * mult;
+        }
         if (sprinting && EnergyCurrent > 0f) EnergyCurrent = Mathf.Max(0f, EnergyCurrent - EnergySprintDrain * dt);
     }
 }

@@ -61,15 +61,50 @@ namespace TMPro
 
         private static readonly Regex Tag = new Regex(@"<noparse>(.*?)</noparse>|<[^<>]*>", RegexOptions.Singleline);
 
+        private string _parsedFrom, _parsed, _widestFor, _linesFor;
+        private float _widest, _linesWidth, _linesSize;
+        private List<string> _lines;
+
         /// <summary>The text as shown: rich-text tags removed, noparse content kept literally.</summary>
-        public string GetParsedText() => richText ? Tag.Replace(_text, m => m.Groups[1].Success ? m.Groups[1].Value : "") : _text;
+        public string GetParsedText()
+        {
+            if (!richText) return _text;
+            if (!ReferenceEquals(_parsedFrom, _text))
+            {
+                _parsed = Tag.Replace(_text, m => m.Groups[1].Success ? m.Groups[1].Value : "");
+                _parsedFrom = _text;
+            }
+            return _parsed;
+        }
 
         private float CharWidth => fontSize * 0.5f;
 
+        /// <summary>The lines shown at that width (words wrapped when wrapping is on), kept until the text, width or size changes.</summary>
         private List<string> Lines(float width)
         {
+            string parsed = GetParsedText();
+            if (!enableWordWrapping) width = 0f;
+            if (!ReferenceEquals(_linesFor, parsed) || _linesWidth != width || _linesSize != fontSize)
+            {
+                _lines = Wrap(parsed, width);
+                _linesFor = parsed;
+                _linesWidth = width;
+                _linesSize = fontSize;
+            }
+            return _lines;
+        }
+
+        private float Widest()
+        {
+            string parsed = GetParsedText();
+            if (!ReferenceEquals(_widestFor, parsed)) { _widest = parsed.Split('\n').Max(l => l.Length); _widestFor = parsed; }
+            return _widest * CharWidth;
+        }
+
+        private List<string> Wrap(string parsed, float width)
+        {
             var lines = new List<string>();
-            foreach (string hard in GetParsedText().Split('\n'))
+            foreach (string hard in parsed.Split('\n'))
             {
                 if (!enableWordWrapping || width <= 0f) { lines.Add(hard); continue; }
                 var line = new StringBuilder();
@@ -87,7 +122,7 @@ namespace TMPro
         public void CalculateLayoutInputHorizontal() { }
         public void CalculateLayoutInputVertical() { }
         public float minWidth => 0f;
-        public float preferredWidth => _text.Length == 0 ? 0f : Lines(0f).Max(l => l.Length) * CharWidth;
+        public float preferredWidth => _text.Length == 0 ? 0f : Widest();
         public float flexibleWidth => -1f;
         public float minHeight => 0f;
         public float preferredHeight => _text.Length == 0 ? 0f : Lines(rectTransform.rect.width).Count * fontSize * 1.2f;

@@ -95,6 +95,7 @@ namespace UnityEngine
         internal static void Added(Component c)
         {
             if (c is Canvas cv) cv.Attached();
+            if (c is Camera cam) Camera.All.Add(cam);
             if (!(c is MonoBehaviour b)) return;
             if (Of(b.GetType()).Ticked) Behaviours.Add(b);
             if (c._go.activeInHierarchy) Wake(b);
@@ -126,8 +127,12 @@ namespace UnityEngine
             var list = new List<T>();
             if (typeof(Component).IsAssignableFrom(typeof(T)))
             {
-                foreach (GameObject g in GameObjects.ToArray())
-                    if (!g._destroyed && (all || g.activeInHierarchy)) list.AddRange(g.GetComponents<T>());
+                foreach (GameObject g in GameObjects)
+                {
+                    List<Component> cs = g._components;
+                    for (int i = 0; i < cs.Count; i++)
+                        if (cs[i] is T t && !cs[i]._destroyed && (all || g.activeInHierarchy)) list.Add(t);
+                }
             }
             else list.AddRange(Assets.OfType<T>().Where(a => !a._destroyed));
             return list;
@@ -160,6 +165,7 @@ namespace UnityEngine
 
         private static void Kill(Component c)
         {
+            if (c is Camera cam) Camera.All.Remove(cam);
             if (c is MonoBehaviour b)
             {
                 if (b._awoken) Invoke(b, Of(b.GetType()).OnDestroy);

@@ -12,9 +12,6 @@ namespace UnityEngine
         private static readonly string[] Names =
             { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Player", "PhysGrabObject", "Enemy", "StaticGrabObject" };
 
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string n) => System.Array.IndexOf(Names, n);
         public static int GetMask(params string[] names)
         {
@@ -28,8 +25,6 @@ namespace UnityEngine
     {
         private bool _enabled = true;
         public bool enabled { get => _enabled; set => _enabled = value; }
-        public bool isTrigger;
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         internal virtual Bounds LocalBox => new Bounds(Vector3.zero, Vector3.one);
     }
 
@@ -42,12 +37,9 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public bool isKinematic, useGravity = true;
-        public float mass = 1f;
-        public Vector3 linearVelocity, angularVelocity;
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
+        public bool isKinematic;
+        public Vector3 linearVelocity;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }
 
     public struct RaycastHit
@@ -55,35 +47,27 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~4;
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction q)
         {
             hit = default;
-            RaycastHit[] all = Cast(origin, direction, 0f, maxDistance, layerMask, q, false);
+            RaycastHit[] all = Cast(origin, direction, 0f, maxDistance, layerMask, false);
             if (all.Length == 0) return false;
             hit = all[0];
             return true;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) =>
-            Raycast(origin, direction, out hit, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance) =>
-            Raycast(origin, direction, out hit, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) =>
-            Cast(origin, direction, 0f, maxDistance, layerMask, q, false);
+            Cast(origin, direction, 0f, maxDistance, layerMask, false);
 
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q) =>
-            Cast(origin, direction, radius, maxDistance, layerMask, q, true);
+            Cast(origin, direction, radius, maxDistance, layerMask, true);
 
-        /// <summary>Hits sorted nearest first. A sphere cast is a ray against each box grown by the radius.</summary>
-        private static RaycastHit[] Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int mask, QueryTriggerInteraction q, bool sphere)
+        /// <summary>Hits sorted nearest first (there are no triggers to skip). A sphere cast is a ray against each box grown by the radius.</summary>
+        private static RaycastHit[] Cast(Vector3 origin, Vector3 direction, float radius, float maxDistance, int mask, bool sphere)
         {
             Vector3 dir = direction.normalized;
             var hits = new List<RaycastHit>();
@@ -91,7 +75,6 @@ namespace UnityEngine
             foreach (Collider c in Object.FindObjectsOfType<Collider>())
             {
                 if (!c.enabled || (mask & (1 << c.gameObject.layer)) == 0) continue;
-                if (c.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
                 Matrix4x4 inv = c.transform.worldToLocalMatrix;
                 Vector3 o = inv.MultiplyPoint3x4(origin), d = inv.MultiplyVector(dir);
                 Bounds box = c.LocalBox;

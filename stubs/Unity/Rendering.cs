@@ -21,14 +21,16 @@ namespace UnityEngine
     {
         public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
         public float aspect => (float)Screen.width / Screen.height;
+        /// <summary>Every camera made, oldest first (destroyed ones are dropped).</summary>
+        internal static readonly List<Camera> All = new List<Camera>();
 
         /// <summary>The first enabled camera tagged MainCamera on an active object.</summary>
         public static Camera main
         {
             get
             {
-                foreach (Camera c in Object.FindObjectsOfType<Camera>())
-                    if (c.enabled && c.CompareTag("MainCamera")) return c;
+                foreach (Camera c in All)
+                    if (c.enabled && !c._destroyed && c.CompareTag("MainCamera") && c.gameObject.activeInHierarchy) return c;
                 return null;
             }
         }

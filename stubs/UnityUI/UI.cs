@@ -120,7 +120,7 @@ namespace UnityEngine.UI
             rectChildren.Clear();
             foreach (Transform t in transform._children)
             {
-                if (!(t is RectTransform rt) || !t.gameObject.activeInHierarchy) continue;
+                if (!(t is RectTransform rt) || !t._go._activeSelf) continue;
                 LayoutElement le = t.GetComponent<LayoutElement>();
                 if (le != null && le.enabled && le.ignoreLayout) continue;
                 rectChildren.Add(rt);
@@ -326,9 +326,10 @@ namespace UnityEngine.UI
         {
             float value = fallback;
             int best = int.MinValue;
-            foreach (ILayoutElement e in rt.GetComponents<ILayoutElement>())
+            List<Component> all = rt.gameObject._components;
+            for (int i = 0; i < all.Count; i++)
             {
-                if (e is Behaviour b && !b.isActiveAndEnabled) continue;
+                if (!(all[i] is ILayoutElement e) || all[i]._destroyed || (e is Behaviour b && !b._enabled)) continue;
                 int p = e.layoutPriority;
                 float v = get(e);
                 if (p < best || v < 0f) continue;
@@ -361,27 +362,30 @@ namespace UnityEngine.UI
             }
         }
 
+        /// <summary>Children first; only active objects (the root is active, so each child checks itself).</summary>
         private static void Calc(Transform t, int axis)
         {
-            if (!t.gameObject.activeInHierarchy) return;
-            foreach (Transform c in t._children) Calc(c, axis);
-            foreach (ILayoutElement e in t.GetComponents<ILayoutElement>())
-                if (!(e is Behaviour b) || b.isActiveAndEnabled)
+            foreach (Transform c in t._children) if (c._go._activeSelf) Calc(c, axis);
+            List<Component> all = t._go._components;
+            for (int i = 0; i < all.Count; i++)
+                if (all[i] is ILayoutElement e && !all[i]._destroyed && (!(e is Behaviour b) || b._enabled))
                 {
                     if (axis == 0) e.CalculateLayoutInputHorizontal(); else e.CalculateLayoutInputVertical();
                 }
         }
 
+        /// <summary>Parents first: an object's own fitter, then its layout group, then its children.</summary>
         private static void Set(Transform t, int axis)
         {
-            if (!t.gameObject.activeInHierarchy) return;
-            ILayoutController[] all = t.GetComponents<ILayoutController>();
-            foreach (ILayoutController c in all.OfType<ILayoutSelfController>().Concat(all.Where(c => !(c is ILayoutSelfController))))
-                if (!(c is Behaviour b) || b.isActiveAndEnabled)
-                {
-                    if (axis == 0) c.SetLayoutHorizontal(); else c.SetLayoutVertical();
-                }
-            foreach (Transform c in t._children) Set(c, axis);
+            List<Component> all = t._go._components;
+            for (int pass = 0; pass < 2; pass++)
+                for (int i = 0; i < all.Count; i++)
+                    if (all[i] is ILayoutController c && !all[i]._destroyed && (c is ILayoutSelfController) == (pass == 0)
+                        && (!(c is Behaviour b) || b._enabled))
+                    {
+                        if (axis == 0) c.SetLayoutHorizontal(); else c.SetLayoutVertical();
+                    }
+            foreach (Transform c in t._children) if (c._go._activeSelf) Set(c, axis);
         }
     }
 }
