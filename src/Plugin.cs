@@ -50,7 +50,7 @@ public class Plugin : BaseUnityPlugin
         foreach (YuModule m in modules) Register(m);
         Harmony.PatchAll(typeof(FreeCamWorldUiPatch));
 
-        var menu = new GameObject("LorraRo.Menu");
+        var menu = new GameObject("LorraRo");
         DontDestroyOnLoad(menu);
         menu.AddComponent<YuMenu>();
         Log.LogInfo("LorraRo " + Info.Metadata.Version + " loaded, " + Modules.Count + " modules.");

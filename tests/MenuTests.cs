@@ -501,7 +501,9 @@ public class MenuTests
         Engine.Run(0.3f);
         Assert.False(toast.gameObject.activeSelf);
 
-        // A warning with the menu closed: shown, the cursor freed, game input held for its first 8 s only.
+        // A warning with the menu closed (at start, never yet opened): shown, the cursor freed, game input held
+        // for its first 8 s only.
+        Assert.True(World.WarningBeforeMenu);
         var cursor = (Cursor.lockState, Cursor.visible);
         YuMenu.ShowWarning("Heads up", "Another mod is installed.");
         World.Frames(1);

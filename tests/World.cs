@@ -24,7 +24,7 @@ internal static class World
 {
     internal static LevelScene Scene;
     internal static string Root;
-    internal static bool OpenedWithoutFont;
+    internal static bool OpenedWithoutFont, WarningBeforeMenu;
     /// <summary>Unscaled times at which Late join Plus's player limit was found switched off (and put back on).</summary>
     internal static readonly List<float> LimitSwitchedOffAt = new List<float>();
 
@@ -47,6 +47,12 @@ internal static class World
         OpenedWithoutFont = YuUi.Canvas != null;
 
         Scene = LevelScene.Build();
+        YuMenu.ShowWarning("Start warning", "Raised before the menu was ever opened.");
+        Engine.Frame();
+        WarningBeforeMenu = GameObject.Find("LorraRo.Warning") != null && Ui.Canvas.Find("LorraRo.Menu") is Transform panel && !panel.gameObject.activeSelf;
+        InputState.Tap(Key.Escape);
+        Engine.Frame();
+        Engine.Frame();
         ConfigEntry<bool> limit = LateJoinPlusMod.Limit;
         while (Time.unscaledTime < 25f)
         {

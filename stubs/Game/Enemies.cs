@@ -30,6 +30,13 @@ public class EnemyParent : MonoBehaviour
     public Enemy Enemy;
     public bool Spawned = true, SetupDone, firstSpawnPointUsed;
 
+    /// <summary>Once set up, the director lists the monster.</summary>
+    private void Start()
+    {
+        if (EnemyDirector.instance != null && !EnemyDirector.instance.enemiesSpawned.Contains(this))
+            EnemyDirector.instance.enemiesSpawned.Add(this);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Spawn()
     {
