@@ -23,8 +23,8 @@ namespace UnityEngine
     {
         public static bool GetKey(KeyCode k) { var c = InputSystem.InputState.Control(k); return c != null && c.isPressed; }
         public static bool GetKeyDown(KeyCode k) { var c = InputSystem.InputState.Control(k); return c != null && c.wasPressedThisFrame; }
-        public static bool GetMouseButton(int b) => (b == 0 ? InputSystem.Mouse.current.leftButton : InputSystem.Mouse.current.rightButton).isPressed;
-        public static bool GetMouseButtonDown(int b) => (b == 0 ? InputSystem.Mouse.current.leftButton : InputSystem.Mouse.current.rightButton).wasPressedThisFrame;
+        public static bool GetMouseButton(int b) => b == 0 && InputSystem.Mouse.current.leftButton.isPressed;
+        public static bool GetMouseButtonDown(int b) => b == 0 && InputSystem.Mouse.current.leftButton.wasPressedThisFrame;
         public static Vector3 mousePosition => InputSystem.Mouse.current.position.ReadValue();
     }
 }
@@ -35,19 +35,18 @@ namespace UnityEngine.InputSystem.Controls
     {
         internal bool down, autoRelease;
         internal bool? pending;
-        internal int pressFrame = -1, releaseFrame = -1, releaseAt = -1;
+        internal int pressFrame = -1, releaseAt = -1;
         public bool isPressed => down;
         public bool wasPressedThisFrame => pressFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releaseFrame == Time.frameCount;
 
         internal void BeginFrame()
         {
             int f = Time.frameCount;
-            if (releaseAt == f && down) { down = false; releaseFrame = f; }
+            if (releaseAt == f) down = false;
             if (pending.HasValue)
             {
                 if (pending.Value && !down) { down = true; pressFrame = f; if (autoRelease) releaseAt = f + 1; }
-                else if (!pending.Value && down) { down = false; releaseFrame = f; }
+                else if (!pending.Value) down = false;
                 pending = null;
             }
         }
@@ -124,7 +123,6 @@ namespace UnityEngine.InputSystem
         public Vector2Control delta { get; } = new Vector2Control { accumulate = true };
         public Vector2Control scroll { get; } = new Vector2Control { accumulate = true };
         public ButtonControl leftButton { get; } = new ButtonControl();
-        public ButtonControl rightButton { get; } = new ButtonControl();
     }
 
     /// <summary>Stand-in only: the host's hands on the keyboard and mouse. Changes land in the next frame.</summary>
@@ -139,8 +137,6 @@ namespace UnityEngine.InputSystem
         public static void MoveMouse(Vector2 screen) => Mouse.current.position.value = screen;
         public static void MouseDown() => Set(Mouse.current.leftButton, true, false);
         public static void MouseUp() => Set(Mouse.current.leftButton, false, false);
-        public static void RightMouseDown() => Set(Mouse.current.rightButton, true, false);
-        public static void RightMouseUp() => Set(Mouse.current.rightButton, false, false);
         public static void Click(Vector2 screen) { MoveMouse(screen); Set(Mouse.current.leftButton, true, true); }
         public static void MoveDelta(Vector2 d) => Mouse.current.delta.pending += d;
         public static void Scroll(float y) => Mouse.current.scroll.pending += new Vector2(0f, y);
@@ -152,7 +148,6 @@ namespace UnityEngine.InputSystem
             foreach (KeyControl k in Keyboard.current.All) k.BeginFrame();
             Mouse m = Mouse.current;
             m.leftButton.BeginFrame();
-            m.rightButton.BeginFrame();
             m.delta.BeginFrame();
             m.scroll.BeginFrame();
         }

@@ -108,7 +108,6 @@ namespace Photon.Pun
         /// <summary>The owning player; null (the room's) for scene and room objects.</summary>
         public Player Owner { get; set; }
         public int OwnerActorNr => Owner != null ? Owner.ActorNumber : 0;
-        public bool IsMine => Owner == null ? PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom : Owner.IsLocal;
 
         public static PhotonView Get(Component c) => c.GetComponentInParent<PhotonView>();
         public static PhotonView Find(int viewId) => Views.TryGetValue(viewId, out PhotonView v) && v != null ? v : null;

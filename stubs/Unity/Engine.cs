@@ -24,7 +24,6 @@ namespace UnityEngine
     {
         public static event Action onBeforeRender;
         internal static void BeforeRender() => onBeforeRender?.Invoke();
-        public static bool isPlaying => true;
     }
 
     public static class Screen

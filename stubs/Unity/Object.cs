@@ -214,8 +214,6 @@ namespace UnityEngine
         internal bool _awoken, _started;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine c) { if (c != null) c.done = true; }
-        public void StopAllCoroutines() { foreach (Coroutine c in Engine.Coroutines) if (c.owner == this) c.done = true; }
     }
 
     public sealed class Coroutine

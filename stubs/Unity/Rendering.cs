@@ -134,9 +134,7 @@ namespace UnityEngine
         public void SetColor(string p, Color c) => _values[p] = c;
         public Color GetColor(string p) => _values.TryGetValue(p, out object v) ? (Color)v : Color.white;
         public void SetTexture(string p, Texture t) => _values[p] = t;
-        public Texture GetTexture(string p) => _values.TryGetValue(p, out object v) ? (Texture)v : null;
         public void EnableKeyword(string k) => _keywords.Add(k);
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
     }
 
@@ -183,7 +181,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) =>
             new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture != null ? texture.name : "" };
@@ -206,9 +203,7 @@ namespace UnityEngine
         public static bool fog { get; set; }
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static float fogDensity { get; set; } = 0.01f;
-        public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300f;
-        public static Color fogColor { get; set; } = Color.black;
     }
 
     public static class QualitySettings

@@ -14,7 +14,6 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
-        public int childCount => _children.Count;
         public Transform GetChild(int i) => _children[i];
         public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
 
@@ -115,11 +114,9 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { rotation = r; position = p; }
-        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     }
 }

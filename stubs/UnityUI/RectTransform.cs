@@ -32,7 +32,6 @@ namespace UnityEngine
         public Vector2 pivot { get => _pivot; set => _pivot = value; }
         public Vector2 sizeDelta { get => Driven ? rect.size : _sizeDelta; set => _sizeDelta = value; }
         public Vector2 anchoredPosition { get => _anchoredPosition; set => _anchoredPosition = value; }
-        public Vector3 anchoredPosition3D { get => new Vector3(_anchoredPosition.x, _anchoredPosition.y, _z); set { _anchoredPosition = value; _z = value.z; } }
 
         /// <summary>A root overlay canvas is sized and placed by the screen.</summary>
         private bool Driven => _canvas != null && _parent == null && _canvas.renderMode == RenderMode.ScreenSpaceOverlay;
@@ -125,7 +124,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder;
-        public bool isRootCanvas => transform.parent == null;
 
         public float scaleFactor
         {
