@@ -10,13 +10,13 @@ using UnityEngine;
 public class LevelScene
 {
     /// <summary>The game's font: Latin letters only, so Russian needs a fallback.</summary>
-    public static readonly TMP_FontAsset GameFont = new TMP_FontAsset
+    private static readonly TMP_FontAsset GameFont = new TMP_FontAsset
     {
         name = "Game Font SDF",
         characters = " !\"#$%&'()*+,-./0123456789:;<=>?@ABCDEFGHIJKLMNOPQRSTUVWXYZ[\\]^_`abcdefghijklmnopqrstuvwxyz{|}~",
     };
 
-    public GameObject Managers, Prefabs;
+    public GameObject Prefabs;
     public Camera Camera;
     public PlayerAvatar Player;
     public PlayerController Controller;
@@ -43,23 +43,23 @@ public class LevelScene
         floor.center = new Vector3(0f, -0.5f, 0f);
         floor.size = new Vector3(400f, 1f, 400f);
 
-        s.Managers = new GameObject("Game Managers");
-        s.Managers.SetActive(false);
+        var managers = new GameObject("Game Managers");
+        managers.SetActive(false);
         foreach (System.Type t in new[]
         {
             typeof(GameDirector), typeof(GameManager), typeof(GameplayManager), typeof(InputManager), typeof(ChatManager),
             typeof(StatsManager), typeof(RunManager), typeof(RoundDirector), typeof(EnemyDirector), typeof(AudioManager),
             typeof(AmbienceBreakers), typeof(NetworkConnect), typeof(SteamLobbyManager), typeof(Map), typeof(Inventory),
             typeof(SpectateCamera),
-        }) s.Managers.AddComponent(t);
-        s.Managers.AddComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID();
-        s.Levels(s.Managers.GetComponent<RunManager>(), levelName);
+        }) managers.AddComponent(t);
+        managers.AddComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID();
+        s.Levels(managers.GetComponent<RunManager>(), levelName);
         var amb = ScriptableObject.CreateInstance<LevelAmbience>();
         amb.name = "Ambience Manor";
         foreach (string clip in new[] { "amb_breaker_creak2", "sfx_whisper_01", "breaker_knock3" })
             amb.breakers.Add(new LevelAmbienceBreaker { sound = new AudioClip { name = clip } });
-        s.Managers.GetComponent<AudioManager>().levelAmbiences.Add(amb);
-        s.Managers.SetActive(true);
+        managers.GetComponent<AudioManager>().levelAmbiences.Add(amb);
+        managers.SetActive(true);
 
         s.BuildHud();
         s.Player = s.AddPlayer("You", Vector3.zero, true);
