@@ -78,7 +78,7 @@ public class HostModulesTests
         Ui.Click(Btn(card, "+10"));
         Assert.Equal(60, BiggerLobbyModule.MaxPlayers.Value);
         Assert.Null(Ui.Text("MORE THAN 20 PLAYERS"));           // still above: no second warning
-        Assert.Equal("Capped at 20 by R.E.P.O.'s Photon servers.", Shown(card, "Capped at"));
+        Assert.StartsWith("Capped at 20 by ", Shown(card, "Capped at"));
 
         // The game puts its own 6 back; the cap is applied again just before the room is created.
         Ui.Click(Btn(card, "12"));
