@@ -352,6 +352,8 @@ public class InfoModulesTests
         var m = World.Module<LevelTimerModule>();
         On(m);
         TextMeshProUGUI label = null;
+        // Scaled time is a float that grows over the whole test run, so the saved best is read as a number.
+        float Best() => float.Parse(System.Text.RegularExpressions.Regex.Match(World.CfgText, @"Level___Manor = ([0-9.]+)").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
         string Visit(float seconds)
         {
             LevelScene s = World.NewScene();
@@ -369,11 +371,11 @@ public class InfoModulesTests
         Assert.Equal("0:05  Best --:--", Hud("LorraRo.LevelTimer").GetParsedText());
         Assert.Equal("<color=#7CFC00>0:20</color>  <size=70%><color=#aaaaaa>Best 0:20</color></size>", Visit(20f));
         Assert.Contains("[LevelTimer.Best]\n", World.CfgText.Replace("\r", ""));
-        Assert.Contains("Level___Manor = 20.75", World.CfgText);
+        Assert.Equal(20.75f, Best(), 2);
         Assert.Equal("<color=#7CFC00>0:30</color>  <size=70%><color=#aaaaaa>Best 0:20</color></size>", Visit(30f));
-        Assert.Contains("Level___Manor = 20.75", World.CfgText);
+        Assert.Equal(20.75f, Best(), 2);
         Assert.Equal("<color=#ffd23f>0:10</color>  <size=70%><color=#aaaaaa>Best 0:10</color>  <color=#ffd23f>NEW BEST!</color></size>", Visit(10f));
-        Assert.Contains("Level___Manor = 10.75", World.CfgText);
+        Assert.Equal(10.75f, Best(), 2);
 
         var rt = (RectTransform)label.transform;
         Image card = Ui.OpenCard(m);
@@ -384,7 +386,7 @@ public class InfoModulesTests
         Ui.Click(Ui.Button(card, "Top-left"));
         Assert.Equal((new Vector2(0f, 1f), new Vector2(16f, -110f)), (rt.anchorMin, rt.anchoredPosition));
         Ui.Click(Ui.Button(card, "Reset best times"));
-        Assert.DoesNotContain("Level___Manor = 10.75", World.CfgText);
+        Assert.DoesNotMatch(@"Level___Manor = [0-9]", World.CfgText);
         Assert.Contains("Best --:--", label.GetParsedText());
         Off(m);
     }
@@ -496,10 +498,6 @@ public class InfoModulesTests
         ItemGun mine = Gun(new Vector3(0f, 1.5f, 0f), 0f, 10f), bobs = Gun(new Vector3(-3f, 1.5f, 0f), -90f, 30f);
         PlayerAvatar bob = s.AddPlayer("Bob", new Vector3(-3f, 0f, 0f));
         var m = World.Module<LaserSightModule>();
-        Ui.Open();
-        Transform medium = Ui.Canvas.Find("LorraRo.Menu/Inner/Viewport/Content/Cat.Medium");
-        bool wasOpen = Ui.Canvas.Find("LorraRo.Menu/Inner/Viewport/Content/CatBody.Medium").gameObject.activeSelf;
-        if (!wasOpen) Ui.Click(medium);
         On(m);
         Image card = Ui.OpenCard(m);
         s.Grabber.Grab(mine.GetComponent<PhysGrabObject>());
@@ -545,11 +543,5 @@ public class InfoModulesTests
         Off(m);
         World.Frames(1);
         Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<LineRenderer>(), l => l.transform.parent != null && l.transform.parent.name == "LorraRo.Laser");
-        if (!wasOpen)
-        {
-            Ui.Open();
-            Ui.Click(medium);
-            Ui.Close();
-        }
     }
 }
