@@ -186,27 +186,6 @@ public class CameraModulesTests
         }
     }
 
-    /// <summary>Opens the menu and a module's card in a section that may be closed; Ui.OpenCard expects it open.</summary>
-    private static Image OpenCard(YuModule m)
-    {
-        Ui.Open();
-        Image bar = Ui.Canvas.Find("LorraRo.Menu/Inner/Viewport/Content/Cat." + m.Category).GetComponent<Image>();
-        if (!Ui.Canvas.Find("LorraRo.Menu/Inner/Viewport/Content/CatBody." + m.Category).gameObject.activeSelf)
-        {
-            Ui.Click(bar);
-            _openedBar = bar;
-        }
-        return Ui.OpenCard(m);
-    }
-    private static Image _openedBar;
-
-    /// <summary>Closes the section OpenCard opened, then the menu.</summary>
-    private static void CloseMenu()
-    {
-        if (_openedBar != null) { Ui.Open(); Ui.Click(_openedBar); _openedBar = null; }
-        Ui.Close();
-    }
-
     /// <summary>Opens Monster Control's card, lets its list refresh and clicks the monster's button.</summary>
     private static Image TakeMonster(string name)
     {
@@ -377,11 +356,11 @@ public class CameraModulesTests
             RenderSettings.ambientIntensity, RenderSettings.fog, RenderSettings.fogDensity, RenderSettings.fogEndDistance);
         try
         {
-            Image card = OpenCard(m);
+            Image card = Ui.OpenCard(m);
             Assert.NotNull(Ui.Text("Press N in game", card.transform));
             Ui.Close();
             Ui.Key(Key.N);
-            Ui.Open();
+            Ui.OpenCard(m);
             Assert.NotNull(Ui.Text("GOGGLES ON", card.transform));
             Ui.Close();
             Assert.Equal((AmbientMode.Flat, new Color(0.35f, 0.55f, 0.35f), 1f, true, 0.012f, 100f), Now());
@@ -430,7 +409,7 @@ public class CameraModulesTests
         {
             NightVisionModule.Brightness.Value = 1f;
             m.Enabled.Value = false;
-            CloseMenu();
+            Ui.Close();
         }
     }
 

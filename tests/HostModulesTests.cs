@@ -117,9 +117,6 @@ public class HostModulesTests
         World.NewScene();
         var m = World.Module<CustomLevelsModule>();
         RunManager run = RunManager.instance;
-        Ui.Open();
-        bool bigOpen = Ui.Canvas.Find("LorraRo.Menu/Inner/Viewport/Content/CatBody.Big").gameObject.activeSelf;
-        if (!bigOpen) Ui.Click(Ui.Text("BIG MODS"));
         Image card = Ui.OpenCard(m);
         Assert.Equal("No Yu maps installed", Shown(card, "Yu map"));
 
@@ -158,7 +155,6 @@ public class HostModulesTests
         Ui.Click(Ui.Text("Force Yu map on", card.transform));
         Assert.False(m.Force.Value);
         Done(m, card);
-        if (!bigOpen) { Ui.Open(); Ui.Click(Ui.Text("BIG MODS")); Ui.Close(); }
     }
 
     [Fact]

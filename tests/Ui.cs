@@ -38,7 +38,14 @@ internal static class Ui
         && Canvas.Find("LorraRo.Menu").gameObject.activeSelf;
 
     internal static void Open() { if (!IsOpen) Key(UnityEngine.InputSystem.Key.Insert); }
-    internal static void Close() { if (IsOpen) Key(UnityEngine.InputSystem.Key.Insert); }
+    /// <summary>Folds the section OpenCard opened, then closes the menu.</summary>
+    internal static void Close()
+    {
+        if (_openedBar != null) { Open(); Click(_openedBar); _openedBar = null; }
+        if (IsOpen) Key(UnityEngine.InputSystem.Key.Insert);
+    }
+
+    private static Image _openedBar;
 
     /// <summary>Taps a key and lets two frames pass.</summary>
     internal static void Key(Key k)
@@ -70,10 +77,16 @@ internal static class Ui
     internal static Image Card(YuModule m) =>
         Canvas.GetComponentsInChildren<Image>(true).First(i => i.name == "Card." + m.Id);
 
-    /// <summary>Opens the menu and the module's card (by a click on its title), showing its settings.</summary>
+    /// <summary>Opens the menu, the module's section if folded, and its card (by a click on its title).</summary>
     internal static Image OpenCard(YuModule m)
     {
         Open();
+        Transform content = Viewport.Find("Content");
+        if (!content.Find("CatBody." + m.Category).gameObject.activeSelf)
+        {
+            _openedBar = content.Find("Cat." + m.Category).GetComponent<Image>();
+            Click(_openedBar);
+        }
         Image card = Card(m);
         Transform body = card.transform.Find("Body");
         if (!body.gameObject.activeSelf) Click(Text(m.Title, card.transform));
