@@ -819,8 +819,8 @@ namespace LorraRo
                 Quaternion rot = Quaternion.Euler(0f, 0f, card.expanded ? 180f : 0f);
                 if (card.arrow.localRotation != rot) card.arrow.localRotation = rot;
 
-                string onOff = on ? "<color=#7CFC00>ON</color>" : "<color=#ff5555>OFF</color>";
-                if (card.onOff.text != YuLang.T(onOff)) card.onOff.text = YuLang.T(onOff);
+                string onOff = on ? "<color=#7CFC00>" + YuLang.T("ON") + "</color>" : "<color=#ff5555>" + YuLang.T("OFF") + "</color>";
+                if (card.onOff.text != onOff) card.onOff.text = onOff;
 
                 string status = null;
                 // A Status getter that throws is treated as having no status.

@@ -456,7 +456,12 @@ public class MenuTests
     public void TheGlobeSwitchesEveryTrackedTextToRussianWithACyrillicFallbackAndBack()
     {
         World.NewScene();
+        DoubleJumpModule dj = World.Module<DoubleJumpModule>();
+        bool was = dj.Enabled.Value;
+        dj.Enabled.Value = false;
         Ui.Open();
+        bool small = Body(YuCategory.Small).activeSelf;
+        OpenSection(YuCategory.Small, true);
         TextMeshProUGUI lang = Exact(Header, "English");
         var popup = (RectTransform)Menu.Find("Inner/Languages");
         Ui.Click(lang);
@@ -468,8 +473,12 @@ public class MenuTests
         Assert.StartsWith("Главное меню / одиночная игра", Ui.Text("   |   ").GetParsedText());
         Assert.StartsWith("МАЛЕНЬКИЕ МОДЫ", Bar(YuCategory.Small).GetComponentInChildren<TextMeshProUGUI>().GetParsedText());
         // A folded card's text, which nothing redraws but the switch.
-        Image card = Ui.Card(World.Module<DoubleJumpModule>());
+        Image card = Ui.Card(dj);
         Assert.Contains("Прыгай ещё раз в воздухе.", card.GetComponentsInChildren<TextMeshProUGUI>(true).Select(t => t.GetParsedText()));
+        // The card's OFF / ON, inside its colour, follows its box.
+        Assert.NotNull(Exact(card, "ВЫКЛ"));
+        Ui.Click(card.transform.Find("Head/Check"));
+        Assert.NotNull(Exact(card, "ВКЛ"));
         Assert.False(YuUi.Font.HasCharacter('Ж'));
         Assert.True(YuUi.Font.HasCharacter('Ж', true, true));
 
@@ -479,6 +488,11 @@ public class MenuTests
         Assert.Equal("English", lang.GetParsedText());
         Assert.StartsWith("Main menu / singleplayer", Ui.Text("   |   ").GetParsedText());
         Assert.Contains("Jump again in the air.", card.GetComponentsInChildren<TextMeshProUGUI>(true).Select(t => t.GetParsedText()));
+        Assert.NotNull(Exact(card, "ON"));
+        Ui.Click(card.transform.Find("Head/Check"));
+        Assert.NotNull(Exact(card, "OFF"));
+        dj.Enabled.Value = was;
+        OpenSection(YuCategory.Small, small);
         Ui.Close();
     }
 
