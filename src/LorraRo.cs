@@ -387,6 +387,8 @@ namespace LorraRo
         /// means no tumble is being timed.
         /// </summary>
         private static float _jumpBase = 0f, _jumpLastSet = float.NaN, _lastUnTumble = 0f, _tumbleSince = -1f;
+        // True while the speeds and gravity hold values this module scaled.
+        private static bool _scaled;
 
         protected override void Setup()
         {
@@ -456,12 +458,22 @@ namespace LorraRo
             // Until the game has set the original speeds, nothing is scaled, so zero originals are
             // never multiplied in.
             if (!OriginalsValid(pc)) return;
-            // All multipliers at 1 means speeds are left alone, though NoTumble still applies.
+            // All multipliers at 1 means speeds are no longer scaled: those this module scaled go
+            // back to the originals once (a running game slow-down still wins), and NoTumble still
+            // applies.
             bool wantSpeed = !Mathf.Approximately(I.Walk.Value, 1f) || !Mathf.Approximately(I.Sprint.Value, 1f)
                 || !Mathf.Approximately(I.Crouch.Value, 1f) || !Mathf.Approximately(I.Jump.Value, 1f)
                 || !Mathf.Approximately(I.Gravity.Value, 1f);
             if (!wantSpeed)
             {
+                if (_scaled && _tSpeed(pc) <= 0f && _tTime(pc) <= 0f)
+                {
+                    pc.MoveSpeed = _oMove(pc);
+                    pc.SprintSpeed = _oSprint(pc);
+                    pc.CrouchSpeed = _oCrouch(pc);
+                    pc.CustomGravity = _oGrav(pc);
+                    _scaled = false;
+                }
                 if (_jumpOwner == pc && !float.IsNaN(_jumpLastSet))
                 {
                     // The jump is put back only if nothing else changed it since this module set
@@ -482,6 +494,7 @@ namespace LorraRo
                 pc.SprintSpeed = _oSprint(pc) * I.Sprint.Value;
                 pc.CrouchSpeed = _oCrouch(pc) * I.Crouch.Value;
                 pc.CustomGravity = _oGrav(pc) * I.Gravity.Value;
+                _scaled = true;
             }
             // A JumpForce that differs from what was last written was changed elsewhere and
             // becomes the new base. Base 10 at 1.5x gives 15, and 15 next frame keeps base 10. If

@@ -47,7 +47,7 @@ public class PlayerModulesTests
         var m = World.Module<MovementModule>();
         PlayerController pc = s.Controller;
         PlayerController other = s.AddPlayer("Other", Vector3.one).gameObject.AddComponent<PlayerController>();
-        m.Walk.Value = 2f; m.Sprint.Value = 1.5f; m.Jump.Value = 1.5f; m.Gravity.Value = 0.5f;
+        m.Walk.Value = 2f; m.Sprint.Value = 1.5f; m.Crouch.Value = 2f; m.Jump.Value = 1.5f; m.Gravity.Value = 0.5f;
         Switch(m);
         Ui.Close();
         World.Frames(5);
@@ -66,6 +66,9 @@ public class PlayerModulesTests
         Ui.Click(Ui.Button(Ui.OpenCard(m), "Reset to normal"));
         Assert.True(new[] { m.Walk, m.Sprint, m.Crouch, m.Jump, m.Gravity }.All(e => e.Value == 1f));
         Assert.Equal(20f, pc.JumpForce, 3);
+        // Still on: what it scaled goes back to the originals.
+        Assert.Equal(new[] { 2f, 5f, 1f, 30f }, new[] { pc.MoveSpeed, pc.SprintSpeed, pc.CrouchSpeed, pc.CustomGravity });
+        Assert.True(m.Enabled.Value);
         m.Walk.Value = 2f; m.Jump.Value = 1.5f;
         World.Frames(2);
         Switch(m);
