@@ -307,8 +307,10 @@ public class InfoModulesTests
         var m = World.Module<KillFeedModule>();
         On(m);
         string[] Feed() => Hud("LorraRo.KillFeed").GetParsedText().Split('\n');
+        HurtCollider bite = Hurter(hunter.Enemy.transform, 100);
+        bite.enemyHost = hunter.Enemy;
 
-        bob.playerHealth.Hurt(100, false, 0);
+        bite.PlayerHurt(bob);
         eve.playerHealth.Hurt(100, false);
         bob.ReviveRPC(false);
         hunter.Enemy.Health.HurtRPC(100, Vector3.forward);

@@ -191,6 +191,8 @@ public class HurtCollider : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerHurt(PlayerAvatar _player)
     {
-        if (_player != null && _player.playerHealth != null) _player.playerHealth.Hurt(playerDamage, false, -1);
+        // A monster's part hurts with its host's index, the one SemiFunc.EnemyGetFromIndex resolves.
+        int index = enemyHost != null && EnemyDirector.instance != null ? EnemyDirector.instance.enemiesSpawned.IndexOf(enemyHost.EnemyParent) : -1;
+        if (_player != null && _player.playerHealth != null) _player.playerHealth.Hurt(playerDamage, false, index);
     }
 }
