@@ -298,6 +298,7 @@ public class InfoModulesTests
     public void KillFeedShowsDeathsRevivesKillsAndBigPickups()
     {
         LevelScene s = World.NewScene();
+        LevelScene.Multiplayer(host: true);
         EnemyParent hunter = s.AddEnemy("Huntsman", new Vector3(0f, 0f, 10f));
         EnemyParent robe = s.AddEnemy("Robe", new Vector3(5f, 0f, 10f));
         PlayerAvatar bob = s.AddPlayer("Bob", new Vector3(2f, 0f, 0f)), eve = s.AddPlayer("Eve", new Vector3(-2f, 0f, 0f));
@@ -324,6 +325,7 @@ public class InfoModulesTests
         float added = Time.unscaledTime;
         string[] lines = { "Huntsman  killed  Bob", "Eve  died", "Bob  was revived", "Huntsman  was destroyed", "You  picked up  Vase ($6 200)" };
         Assert.Equal(lines, Feed());
+        Assert.False(hunter.Spawned);
 
         Image card = Ui.OpenCard(m);
         string[] toggles = { "Show monster deaths", "Show revives", "Show big pickups" };

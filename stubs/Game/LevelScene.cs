@@ -261,6 +261,8 @@ public class LevelScene
         e.NavMeshAgent = nav.GetComponent<EnemyNavMeshAgent>();
         p.Enemy = e;
         root.AddComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID();
+        // The body has its own view, as the game's monsters do, so RPCs aimed at its parts run.
+        body.AddComponent<PhotonView>().ViewID = PhotonNetwork.AllocateViewID();
         root.transform.position = position;
         root.SetActive(true);
         EnemyDirector.instance.enemiesSpawned.Add(p);
