@@ -364,6 +364,8 @@ namespace LorraRo
             if (ep == null) { Say("Couldn't spawn that monster."); yield break; }
             yield return WaitReady(ep);
             if (ep == null) yield break;
+            // Without its Enemy, or once the player has left, the monster is taken away unseen.
+            if (G.Enemy(ep) == null || target == null) { Remove(ep); Say(target == null ? "The player left." : "Couldn't spawn that monster."); yield break; }
             yield return ShowAt(ep, BehindOf(target, FlashDistance.Value));
             Say(MonsterName(setup) + " flashed behind " + G.Name(target) + "!");
             yield return new WaitForSecondsRealtime(FlashTime.Value);
@@ -391,6 +393,7 @@ namespace LorraRo
             if (ep == null) { Say("Couldn't spawn the Huntsman."); yield break; }
             yield return WaitReady(ep);
             if (ep == null) yield break;
+            if (G.Enemy(ep) == null || target == null) { Remove(ep); Say(target == null ? "The player left." : "Couldn't spawn the Huntsman."); yield break; }
 
             // place him 2 m from the player, hidden under the floor, and fire the game's own
             // gunshot RPC at a point below him.

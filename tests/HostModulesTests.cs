@@ -301,6 +301,18 @@ public class HostModulesTests
         Engine.Run(1.2f);
         Assert.True(hunter == null);
 
+        // A monster whose Enemy never comes up is taken away, and the next prank still runs.
+        EnemyParent duckPrefab = _setups[1].spawnObjects[0].Prefab.GetComponent<EnemyParent>();
+        Enemy duckBody = duckPrefab.Enemy;
+        duckPrefab.Enemy = null;
+        Ui.Open();
+        Ui.Click(Btn(card, "Flash the monster behind them"));
+        Ui.Close();
+        Engine.Run(3.5f);
+        duckPrefab.Enemy = duckBody;
+        Assert.Equal("Couldn't spawn that monster.", m.Status);
+        Assert.DoesNotContain(Object.FindObjectsOfType<EnemyParent>(), p => p.name.StartsWith("Enemy - Duck"));
+
         // The flash: the Duck shows behind Bob for the flash time, then goes.
         Ui.Open();
         Ui.Click(Btn(card, "Flash the monster behind them"));
