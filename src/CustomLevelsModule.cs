@@ -119,6 +119,7 @@ public class CustomLevelsModule : YuModule
         {
             // Runs as a prefix so the parts exist before generation reads them. Errors are logged
             // and swallowed, so the level still generates.
+            if (I == null || !I.Enabled.Value) return;
             try { if (RunManager.instance != null) Complete(RunManager.instance.levelCurrent); }
             catch (Exception e) { Plugin.Log.LogWarning("Yu level setup: " + e.Message); }
         }

@@ -38,6 +38,8 @@ namespace LorraRo
         /// A value of -1 means not scheduled. Tick only acts on values above 0.
         /// </summary>
         static float _showAt = -1f, _hideAt = -1f, _shownAt = -1f;
+        /// <summary>Scaled Time.time of the death that scheduled the recap.</summary>
+        static float _deathAt;
         /// <summary>
         /// Set by the HurtCollider prefix and cleared by its postfix, so a later hurt without a
         /// collider is never blamed on an old source.
@@ -157,9 +159,9 @@ namespace LorraRo
                 _panel.SetAsFirstSibling();
             }
 
-            // The last hit stands for the moment of death. The 20 s window is measured back from
-            // it.
-            float death = Hits.Count > 0 ? Hits[Hits.Count - 1].time : Time.time;
+            // The 20 s window and the timings are measured back from the death. A hit logged just
+            // after it shows as 0.0s.
+            float death = _deathAt;
             var list = Hits.Where(h => death - h.time <= 20f).ToList();
             // Fallback order: the enemy named by the death RPC, then the newest hit's source, then
             // "something".
@@ -279,6 +281,7 @@ namespace LorraRo
                     var enemy = enemyIndex >= 0 ? SemiFunc.EnemyGetFromIndex(enemyIndex) : null;
                     var parent = enemy != null ? G.Parent(enemy) : null;
                     if (parent != null) _killer = MonsterTagsModule.NameOf(parent);
+                    _deathAt = Time.time;
                     // Unscaled delay, read by Tick.
                     _showAt = Time.unscaledTime + 0.3f;   // a beat, so the fatal hit is in there
                 }

@@ -67,7 +67,7 @@ internal static class YuUi
             if (any != null) return any;
         }
         catch { }
-        try { return Resources.FindObjectsOfTypeAll<TMP_FontAsset>().FirstOrDefault(); } catch { }
+        try { var loaded = Resources.FindObjectsOfTypeAll<TMP_FontAsset>().FirstOrDefault(); if (loaded != null) return loaded; } catch { }
         try { return TMP_Settings.defaultFontAsset; } catch { }
         return null;
     }
