@@ -87,7 +87,7 @@ namespace LorraRo
 
         // Run can be called more than once — keep each note once
         internal static readonly List<string> TakenOver = new List<string>();
-        static readonly System.Collections.Generic.HashSet<string> Stripped = new System.Collections.Generic.HashSet<string>();
+        static readonly HashSet<string> Stripped = new HashSet<string>();
 
         static void Note(string what)
         {

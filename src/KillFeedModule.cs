@@ -132,7 +132,7 @@ public class KillFeedModule : YuModule
             if (existing != null) _label.font = existing;
             _label.richText = true;
             _label.enableWordWrapping = false;
-            _label.alignment = TMPro.TextAlignmentOptions.TopRight;
+            _label.alignment = TextAlignmentOptions.TopRight;
             // Keeps the overlay from catching pointer events meant for the HUD beneath it.
             _label.raycastTarget = false;
             var rt = (RectTransform)go.transform;

@@ -40,7 +40,7 @@ namespace LorraRo
         /// <summary>
         /// No null check; callers test HasNav first.
         /// </summary>
-        static EnemyNavMeshAgent Nav(Enemy e) => _nav.Invoke(e);
+        static EnemyNavMeshAgent Nav(Enemy e) => _nav(e);
 
         static readonly List<EnemyParent> _list = new List<EnemyParent>();
         static readonly List<string> _labels = new List<string>();
@@ -143,7 +143,7 @@ namespace LorraRo
 
             // Distances are measured from the local player, else the main camera, else the world
             // origin.
-            var me = UnityEngine.Camera.main != null ? UnityEngine.Camera.main.transform.position : Vector3.zero;
+            var me = Camera.main != null ? Camera.main.transform.position : Vector3.zero;
             var local = PlayerController.instance;
             if (local != null) me = local.transform.position;
 

@@ -217,7 +217,7 @@ namespace LorraRo
                 // Clients bill the full step right away; no reply from the host is awaited.
                 PhotonNetwork.RaiseEvent(EventCode, new object[] { pv.ViewID, Step },
                     new RaiseEventOptions { Receivers = ReceiverGroup.MasterClient },
-                    ExitGames.Client.Photon.SendOptions.SendReliable);
+                    SendOptions.SendReliable);
             }
             _hpDebt += costStep;
             // Only whole HP is applied; the remainder carries over. At 1.25 per step, four steps

@@ -288,14 +288,14 @@ namespace LorraRo
                 float age = (Time.unscaledTime - p.time) / life;
                 float dist = Vector3.Distance(p.pos, cam.position);
                 // Range 30 at 12 m gives 0.6.
-                float near = 1f - Mathf.Clamp01(dist / (float)Range.Value); // close = 1
+                float near = 1f - Mathf.Clamp01(dist / Range.Value); // close = 1
                 // Fades linearly over ShowTime, with a 0.35 floor before fading. A fresh ping
                 // where max(near, loud) = 0.6 gives 0.74, and halfway through its life gives 0.37.
                 float a01 = Mathf.Clamp01((1f - age) * (0.35f + 0.65f * Mathf.Max(near, p.loud)));
                 var col = ColorOf(p.kind);
                 // 18 to 38 units, scaled by the square root of ring size, so RingSize 2 makes
                 // arrows about 1.41× larger rather than 2×.
-                float size = Mathf.Lerp(18f, 38f, Mathf.Max(near, p.loud)) * Mathf.Sqrt((float)RingSize.Value);
+                float size = Mathf.Lerp(18f, 38f, Mathf.Max(near, p.loud)) * Mathf.Sqrt(RingSize.Value);
                 arrow.rectTransform.sizeDelta = new Vector2(size, size);
                 arrow.rectTransform.anchoredPosition = dir * r;
                 arrow.rectTransform.localRotation = Quaternion.Euler(0, 0, 180f - ang * Mathf.Rad2Deg); // point away from centre

@@ -73,9 +73,9 @@ namespace LorraRo
                 {
                     // Only the host or a solo game pays it, and never in the shop level.
                     if (!SemiFunc.IsMasterClientOrSingleplayer() || SemiFunc.RunIsShop()) return;
-                    var ep = _current.Invoke(__instance);
+                    var ep = _current(__instance);
                     if (ep == null) return;
-                    int heist = _haul.Invoke(ep);
+                    int heist = _haul(ep);
                     // A zero or negative haul pays no bonus.
                     if (heist <= 0) return;
                     // Rounds up. A haul of 7 at 15% is 1.05, which pays 2.
