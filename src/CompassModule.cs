@@ -369,9 +369,8 @@ namespace LorraRo
             // Pulses between 0.3 and 1 alpha, with a period of π/4 s (≈0.79 s).
             float pulse = 0.30f + 0.70f * Mathf.Abs(Mathf.Sin(Time.unscaledTime * 4f));
 
-            foreach (Blip it in Blips)
+            foreach (Blip bl in Blips)
             {
-                Blip bl = it;
                 Vector3 rel = toLocal * (bl.pos - me);
                 // Distance is horizontal only. Height difference is shown by the ^/v arrows
                 // instead.

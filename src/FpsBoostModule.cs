@@ -100,7 +100,6 @@ public class FpsBoostModule : YuModule
         // 58.5, which smooths out spikes.
         if (dt > 0f) _fps = Mathf.Lerp(_fps, 1f / dt, 0.05f);
 
-        var I = FpsBoostModule.I;
         if (I == null || !I.Enabled.Value) return;
 
         // --- 1. cut the view at the fog ---

@@ -388,8 +388,7 @@ namespace LorraRo
             }
             if (hunter == null) { Say("Huntsman not found in this game version."); yield break; }
 
-            Vector3 tp = target.transform.position;
-            EnemyParent ep = SpawnEnemy(hunter, tp + Vector3.down * 60f);
+            EnemyParent ep = SpawnEnemy(hunter, target.transform.position + Vector3.down * 60f);
             if (ep == null) { Say("Couldn't spawn the Huntsman."); yield break; }
             yield return WaitReady(ep);
             if (ep == null) yield break;

@@ -137,8 +137,7 @@ namespace LorraRo
             if (src == null || src.Count == 0)
             {
                 // Fallback: grab every EnemyParent in the scene
-                var all = UnityEngine.Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None);
-                src = all;
+                src = UnityEngine.Object.FindObjectsByType<EnemyParent>(FindObjectsSortMode.None);
             }
 
             // Distances are measured from the local player, else the main camera, else the world
@@ -186,7 +185,7 @@ namespace LorraRo
         {
             if (!I.Enabled.Value) I.Enabled.Value = true;  // clicking a monster turns the module on
             if (!Spawned(ep)) { YuMenu.Toast("That monster is away right now"); return; }
-            if (FreeCamModule.Active) { YuMenu.Toast("Turn off Free Cam first (" + "F" + ")"); return; }
+            if (FreeCamModule.Active) { YuMenu.Toast("Turn off Free Cam first (F)"); return; }
             // Releases the previous target first so its driven path is cleared.
             Release(null);
             Target = ep;
