@@ -354,10 +354,10 @@ namespace LorraRo
             Quaternion toLocal = Quaternion.Euler(0, -head, 0);
             Vector3 me = cam.position;
 
-            Color white = GUI.color;
+            Color old = GUI.color;
             GUI.color = new Color(1f, 0.55f, 0.1f, 0.85f);
             GUI.DrawTexture(new Rect(cx - 1.5f * scale, by - b * 0.9f, 3f * scale, b * 0.9f), Texture2D.whiteTexture);
-            GUI.color = white;
+            GUI.color = old;
 
             // "you" in the middle: a small white dot
             DrawDot(new Vector2(cx, by - 3f * scale), 11f * scale, Color.white, _dot);

@@ -77,8 +77,8 @@ namespace LorraRo
             {
                 // Reads a private field by name. A missing field yields null, and any exception is
                 // swallowed so the takeover is still recorded.
-                GameObject c = AccessTools.Field(info.Instance.GetType(), "screenLabel")?.GetValue(info.Instance) as GameObject;
-                if (c != null) c.SetActive(false); // don't leave its clone of the screen on peoples HUD
+                GameObject label = AccessTools.Field(info.Instance.GetType(), "screenLabel")?.GetValue(info.Instance) as GameObject;
+                if (label != null) label.SetActive(false); // don't leave its clone of the screen on peoples HUD
             }
             catch { }
             Stripped.Add("modder5.ListDeadPlayers");

@@ -145,8 +145,8 @@ public class FpsBoostModule : YuModule
         // --- 3. max per-pixel lights ---
         if (_origPixel < 0) _origPixel = QualitySettings.pixelLightCount;
         // Caps at the game's own count, but at least 1. For example, game 0 and setting 4 give 1.
-        int want2 = Mathf.Min(I.PixelLights.Value, Mathf.Max(1, _origPixel));
-        if (QualitySettings.pixelLightCount != want2) QualitySettings.pixelLightCount = want2;
+        int lightCount = Mathf.Min(I.PixelLights.Value, Mathf.Max(1, _origPixel));
+        if (QualitySettings.pixelLightCount != lightCount) QualitySettings.pixelLightCount = lightCount;
 
         // --- 4. far light shadows off ---
         float now = Time.unscaledTime;

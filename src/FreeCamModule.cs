@@ -200,11 +200,11 @@ public class FreeCamModule : YuModule
                 // Game sensitivity 0-100 maps to 0.2-4. For example, 50 gives 2.1. If the game
                 // values can't be read, 50 and no invert are used.
                 float sensMul = Mathf.Lerp(0.2f, 4f, gameSens / 100f);
-                var look2 = mouse.delta.ReadValue() * 0.05f * sensMul * Sensitivity.Value;
-                if (gameInvert) look2.y = -look2.y;
-                _yawT += look2.x;
+                var lookDelta = mouse.delta.ReadValue() * 0.05f * sensMul * Sensitivity.Value;
+                if (gameInvert) lookDelta.y = -lookDelta.y;
+                _yawT += lookDelta.x;
                 // Pitch stays within ±89 so the view never flips over the poles.
-                _pitchT = Mathf.Clamp(_pitchT - look2.y, -89f, 89f);
+                _pitchT = Mathf.Clamp(_pitchT - lookDelta.y, -89f, 89f);
                 float wheel = mouse.scroll.ReadValue().y;
                 if (Mathf.Abs(wheel) > 0.01f)
                     Speed.Value = Mathf.Clamp(Speed.Value * (wheel > 0f ? 1.15f : 0.8695652f), 1f, 40f);

@@ -291,8 +291,8 @@ namespace LorraRo
                     // looked up by string when this class is first used.
                     _setupDone(ep) = true;
                     _firstSpawnUsed(ep) = true;
-                    var c = go.GetComponentInChildren<Enemy>();
-                    if (c != null) c.EnemyTeleported(pos);
+                    var enemy = go.GetComponentInChildren<Enemy>();
+                    if (enemy != null) enemy.EnemyTeleported(pos);
                     if (first == null) first = ep;
                 }
             }
@@ -323,13 +323,13 @@ namespace LorraRo
 
         static IEnumerator ShowAt(EnemyParent ep, Vector3 pos)
         {
-            Enemy c = G.Enemy(ep);
-            c.EnemyTeleported(pos);
+            Enemy enemy = G.Enemy(ep);
+            enemy.EnemyTeleported(pos);
             // Spawn is private, so it is called through reflection. The teleport comes first so
             // the enemy spawns at pos. For up to three frames it is pulled back if it drifts more
             // than 0.5 m.
             SpawnMethod.Invoke(ep, null);
-            for (int i = 0; i < 3 && ep != null; i++) { yield return null; if (Vector3.Distance(c.transform.position, pos) > 0.5f) c.EnemyTeleported(pos); }
+            for (int i = 0; i < 3 && ep != null; i++) { yield return null; if (Vector3.Distance(enemy.transform.position, pos) > 0.5f) enemy.EnemyTeleported(pos); }
         }
 
         static Vector3 Floor(Vector3 p)
@@ -342,16 +342,16 @@ namespace LorraRo
 
         static Vector3 BehindOf(PlayerAvatar p, float dist)
         {
-            Vector3 cam = p.transform.position + Vector3.up * 1.0f;
+            Vector3 origin = p.transform.position + Vector3.up * 1.0f;
             // The back direction is flattened to the ground plane. If the player faces straight up
             // or down it becomes zero, so world back is used.
             Vector3 back = -p.transform.forward; back.y = 0; back.Normalize();
             if (back == Vector3.zero) back = Vector3.back;
             float d = dist;
             // a wall behind the player? put the monster just in front of it
-            if (Physics.Raycast(cam, back, out RaycastHit h, dist, ~0, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(origin, back, out RaycastHit h, dist, ~0, QueryTriggerInteraction.Ignore))
                 d = Mathf.Max(0.8f, h.distance - 0.5f);
-            return Floor(cam + back * d);
+            return Floor(origin + back * d);
         }
 
         static IEnumerator MonsterFlash(PlayerAvatar target, EnemySetup setup)

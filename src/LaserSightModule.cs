@@ -235,18 +235,18 @@ public class LaserSightModule : YuModule
                 // When the beam meets the surface more than about 78° off its normal (dot ≤ 0.2),
                 // the ring faces back along the beam instead of lying on the surface.
                 Vector3 n = Vector3.Dot(hitNormal, -dir) > 0.2f ? hitNormal : -dir;   // ring lies on the surface
-                Vector3 uu = Vector3.Cross(n, Vector3.up);
+                Vector3 tangent = Vector3.Cross(n, Vector3.up);
                 // Crossing with up degenerates when n is near vertical, so right is used instead.
-                if (uu.sqrMagnitude < 0.01f) uu = Vector3.Cross(n, Vector3.right);
-                uu.Normalize();
-                Vector3 vv = Vector3.Cross(n, uu);
+                if (tangent.sqrMagnitude < 0.01f) tangent = Vector3.Cross(n, Vector3.right);
+                tangent.Normalize();
+                Vector3 bitangent = Vector3.Cross(n, tangent);
                 // Sits 1 cm off the surface so the ring doesn't z-fight with it.
                 Vector3 center = hitPoint + n * 0.01f;
                 for (int i = 0; i < RingPoints; i++)
                 {
                     // 32 evenly spaced points; loop on the renderer closes the last gap.
                     float a = i / (float)RingPoints * Mathf.PI * 2f;
-                    l.ring.SetPosition(i, center + (uu * Mathf.Cos(a) + vv * Mathf.Sin(a)) * radius);
+                    l.ring.SetPosition(i, center + (tangent * Mathf.Cos(a) + bitangent * Mathf.Sin(a)) * radius);
                 }
                 // E.g. a radius of 0.87 gives 0.052, clamped to 0.03. The 0.03 minimum radius
                 // gives 0.0018, clamped to 0.006.

@@ -189,10 +189,10 @@ namespace LorraRo
             }
 
             float shown = _finish >= 0 ? _finish : Time.time - _start;
-            float best2 = BestEntry(_levelName).Value;
+            float bestTime = BestEntry(_levelName).Value;
             string timeCol = _finish < 0 ? "#ffffff" : (_newBest ? "#ffd23f" : "#7CFC00");
             string text = "<color=" + timeCol + ">" + Fmt(shown) + "</color>" +
-                          "  <size=70%><color=#aaaaaa>Best " + Fmt(best2) + "</color>" +
+                          "  <size=70%><color=#aaaaaa>Best " + Fmt(bestTime) + "</color>" +
                           (_finish >= 0 && _newBest ? "  <color=#ffd23f>NEW BEST!</color>" : "") + "</size>";
 
             if (!_label.gameObject.activeSelf) _label.gameObject.SetActive(true);

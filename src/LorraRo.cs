@@ -290,17 +290,17 @@ namespace LorraRo
                 _dot.raycastTarget = false;
                 ((RectTransform)dotGo.transform).sizeDelta = new Vector2(12f, 12f);
             }
-            Enemy ce = G.Enemy(Target);
+            Enemy enemy = G.Enemy(Target);
             // A parent whose enable object is inactive, or that isn't spawned, counts as absent.
             bool spawned = Target.EnableObject != null && Target.EnableObject.activeInHierarchy
-                && ce != null && G.Spawned(Target);
+                && enemy != null && G.Spawned(Target);
 
             // Out of range, or not spawned, both targets stay 0 and the tag and the dot fade out.
             float vis = 0f, dotVis = 0f;
             Camera cam = Camera.main;
             if (spawned)
             {
-                Transform center = ce.CenterTransform != null ? ce.CenterTransform : ce.transform;
+                Transform center = enemy.CenterTransform != null ? enemy.CenterTransform : enemy.transform;
                 // Renderer bounds are walked at most once per second per tag.
                 if (Time.unscaledTime >= _boundsAt)
                 {

@@ -189,10 +189,10 @@ namespace LorraRo
             _overlay.gameObject.SetActive(true);
             _vignette.gameObject.SetActive(true);
             // A ±2% wobble. It uses unscaled time so it keeps moving while the game is paused.
-            float tiny = 1f + Mathf.Sin(Time.unscaledTime * 37f) * 0.02f;      // the faint shimmer of the tubes
+            float shimmer = 1f + Mathf.Sin(Time.unscaledTime * 37f) * 0.02f;      // the faint shimmer of the tubes
             // The alpha is half the tint: the default 0.35 gives 0.175, and the maximum 0.8 gives
             // 0.4, before the wobble.
-            _overlay.color = new Color(0.1f, 1f, 0.2f, Tint.Value * 0.5f * tiny);
+            _overlay.color = new Color(0.1f, 1f, 0.2f, Tint.Value * 0.5f * shimmer);
             _vignette.color = new Color(0f, 0.05f, 0f, 0.85f);
         }
 

@@ -117,7 +117,7 @@ namespace LorraRo
                 ExtractionPoint best = null;
                 float bestD = float.MaxValue;
                 bool anyOpen = false;
-                var hp = head.transform.position;
+                var headPos = head.transform.position;
                 foreach (var p in _points)
                 {
                     if (p == null || !p.isActiveAndEnabled) continue;
@@ -125,7 +125,7 @@ namespace LorraRo
                     if (st == ExtractionPoint.State.Complete || st == ExtractionPoint.State.Extracting || st == ExtractionPoint.State.Finished) continue;
                     // busy covers every remaining state other than Active and Idle.
                     bool busy = st != ExtractionPoint.State.Active && st != ExtractionPoint.State.Idle;
-                    float d = Vector3.Distance(hp, p.transform.position);
+                    float d = Vector3.Distance(headPos, p.transform.position);
                     // A busy point at 50 m counts as 30 m and beats an idle one at 40 m. anyOpen
                     // describes the chosen point only.
                     if (busy) d *= 0.6f; // prefer one already being worked on
@@ -138,7 +138,7 @@ namespace LorraRo
                 }
                 else
                 {
-                    var to = best.transform.position - hp;
+                    var to = best.transform.position - headPos;
                     // Horizontal distance only. Height is reported separately using a 2.5 m
                     // threshold.
                     float dist = new Vector2(to.x, to.z).magnitude;

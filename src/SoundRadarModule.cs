@@ -291,7 +291,7 @@ namespace LorraRo
                 float near = 1f - Mathf.Clamp01(dist / Range.Value); // close = 1
                 // Fades linearly over ShowTime, with a 0.35 floor before fading. A fresh ping
                 // where max(near, loud) = 0.6 gives 0.74, and halfway through its life gives 0.37.
-                float a01 = Mathf.Clamp01((1f - age) * (0.35f + 0.65f * Mathf.Max(near, p.loud)));
+                float alpha = Mathf.Clamp01((1f - age) * (0.35f + 0.65f * Mathf.Max(near, p.loud)));
                 var col = ColorOf(p.kind);
                 // 18 to 38 units, scaled by the square root of ring size, so RingSize 2 makes
                 // arrows about 1.41× larger rather than 2×.
@@ -299,7 +299,7 @@ namespace LorraRo
                 arrow.rectTransform.sizeDelta = new Vector2(size, size);
                 arrow.rectTransform.anchoredPosition = dir * r;
                 arrow.rectTransform.localRotation = Quaternion.Euler(0, 0, 180f - ang * Mathf.Rad2Deg); // point away from centre
-                arrow.color = new Color(col.r, col.g, col.b, a01);
+                arrow.color = new Color(col.r, col.g, col.b, alpha);
                 if (ShowLabels.Value)
                 {
                     if (!label.gameObject.activeSelf) label.gameObject.SetActive(true);
@@ -310,7 +310,7 @@ namespace LorraRo
                     if (label.text != txt) label.text = txt;
                     // Placed just outside the arrow: ring radius plus half the arrow size plus 16.
                     label.rectTransform.anchoredPosition = dir * (r + size * 0.5f + 16f);
-                    label.color = new Color(col.r, col.g, col.b, a01);
+                    label.color = new Color(col.r, col.g, col.b, alpha);
                 }
                 else if (label.gameObject.activeSelf) label.gameObject.SetActive(false);
             }

@@ -75,17 +75,17 @@ namespace LorraRo
                     if (!SemiFunc.IsMasterClientOrSingleplayer() || SemiFunc.RunIsShop()) return;
                     var ep = _current(__instance);
                     if (ep == null) return;
-                    int heist = _haul(ep);
+                    int haul = _haul(ep);
                     // A zero or negative haul pays no bonus.
-                    if (heist <= 0) return;
+                    if (haul <= 0) return;
                     // Rounds up. A haul of 7 at 15% is 1.05, which pays 2.
-                    int bonus = Mathf.CeilToInt(heist * Percent.Value / 100f);
+                    int bonus = Mathf.CeilToInt(haul * Percent.Value / 100f);
                     SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + bonus);
                     // Total haul rises with currency, so run stats include the bonus.
                     SemiFunc.StatSetRunTotalHaul(SemiFunc.StatGetRunTotalHaul() + bonus);
                     // A UI refresh failure is ignored. The stats are already changed.
                     try { CurrencyUI.instance.FetchCurrency(); } catch { }
-                    Plugin.Log.LogInfo($"Tax Evasion: +${bonus}k bonus on a ${heist}k extraction.");
+                    Plugin.Log.LogInfo($"Tax Evasion: +${bonus}k bonus on a ${haul}k extraction.");
                     YuMenu.Toast($"<color=#7CFC00>Tax Evasion: +${bonus}k</color> the taxman will never know", 4f);
                 }
                 catch (Exception e) { Plugin.Log.LogWarning("Tax Evasion: " + e.Message); }
