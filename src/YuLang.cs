@@ -8,7 +8,7 @@ using UnityEngine;
 namespace LorraRo
 {
     // ---------------------------------------------------------------------
-    // Simple EN / RU switch for LorraRo' own menu text.
+    // Simple EN / RU switch for LorraRo's own menu text.
     //
     // English is the source language and never changes. Russian comes in two parts:
     //  - Ru: whole labels and texts, matched exactly (or after trimming).
@@ -784,7 +784,7 @@ namespace LorraRo
             try
             {
                 // Fallbacks are added to the shared font asset, so every text using it gets them,
-                // not only LorraRo' own.
+                // not only LorraRo's own.
                 TMP_FontAsset font = YuUi.Font;
                 // One Cyrillic letter serves as the probe, and a font that has it is taken as
                 // covering the rest. The true arguments also search the font's existing fallbacks
