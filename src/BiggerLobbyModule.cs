@@ -67,7 +67,7 @@ namespace LorraRo
         protected override void Setup()
         {
             I = this;
-            MaxPlayers = Config.Bind("BiggerLobby", "MaxPlayers", KnownServerCap, new ConfigDescription(
+            MaxPlayers = Config.Bind(Id, "MaxPlayers", KnownServerCap, new ConfigDescription(
                 "Max players in lobbies you host. Above 20 is capped by R.E.P.O.'s Photon servers.",
                 new AcceptableValueRange<int>(1, Max)));
             MaxPlayers.SettingChanged += (s, e) => Apply();
